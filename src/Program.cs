@@ -53,3 +53,15 @@ internal static class LocalProtection {
             ?? throw new CryptographicException();
     }
 }
+
+internal static class Program {
+    [STAThread]
+    private static void Main() {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        try { TrustedTime.RefreshAsync().GetAwaiter().GetResult(); } catch (InvalidOperationException) { }
+        if (LicenseClient.IsRegistered(out var message)) return;
+        using var registration = new RegistrationForm(message);
+        if (registration.ShowDialog() == DialogResult.Cancel) return;
+    }
+}
