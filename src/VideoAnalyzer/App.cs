@@ -73,7 +73,7 @@ internal static class LicenseClient
         using var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
         using var crypto = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
         string guid = crypto?.GetValue("MachineGuid") as string ?? throw new InvalidOperationException("无法读取机器标识。");
-        if (!GetVolumeInformation(Path.GetPathRoot(Environment.SystemDirectory), null, 0, out uint volume, out _, out _, null, 0)) throw new InvalidOperationException("无法读取系统卷标识。");
+        if (!GetVolumeInformation(Path.GetPathRoot(Environment.SystemDirectory + "/"), null, 0, out uint volume, out _, out _, null, 0)) throw new InvalidOperationException("无法读取系统卷标识。");
         string digest = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes($"tiktok-device-v1|{guid.ToLowerInvariant()}|{volume:X8}")));
         return "TK-" + string.Join("-", Enumerable.Range(0, 4).Select(i => digest.Substring(i * 8, 8)));
     }
