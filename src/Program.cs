@@ -60,8 +60,13 @@ internal static class Program {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         try { TrustedTime.RefreshAsync().GetAwaiter().GetResult(); } catch (InvalidOperationException) { }
-        if (LicenseClient.IsRegistered(out var message)) return;
-        using var registration = new RegistrationForm(message);
-        if (registration.ShowDialog() == DialogResult.Cancel) return;
+        bool licensed = LicenseClient.IsRegistered(out var message);
+        if (!licensed) {
+            using var registration = new RegistrationForm(message);
+            var result = registration.ShowDialog();
+            if (result == DialogResult.Cancel) return;
+            licensed = result == DialogResult.OK && LicenseClient.IsRegistered(out message);
+        }
+        Application.Run(new MainForm(licensed, message));
     }
 }
