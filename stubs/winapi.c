@@ -3,6 +3,7 @@
  * seal bytes for the current user with AES-256-GCM (OpenSSL's libcrypto) under a random key kept with mode 0600 in the
  * user's home; LocalFree frees what they give. */
 #include <fcntl.h>
+#include <pwd.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -38,6 +39,8 @@ void *LocalFree(void *pointer) {
 
 static int user_key(uint8_t key[32]) {
     const char *home = getenv("HOME");
+    struct passwd *user = home ? NULL : getpwuid(getuid());
+    if (user) home = user->pw_dir;
     char path[4096], temp[4200];
     if (!home || snprintf(path, sizeof path, "%s/.dpapi-stand-in.key", home) >= (int)sizeof path) return 0;
     if (access(path, F_OK) != 0) {
