@@ -8,6 +8,6 @@ internal static class TickCount64Extension
 {
     extension(Environment)
     {
-        internal static long TickCount64 => Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000);
+        internal static long TickCount64 => (long)(Stopwatch.GetTimestamp() * 1000.0 / Stopwatch.Frequency);
     }
 }
