@@ -2,9 +2,9 @@ namespace TiktokVideoLab;
 
 internal sealed class MainForm : Form
 {
-    private static readonly Color Ink = Color.FromArgb(24, 49, 54), Teal = Color.FromArgb(21, 75, 72);
+    internal static readonly Color Ink = Color.FromArgb(24, 49, 54), Teal = Color.FromArgb(21, 75, 72);
     private readonly bool licensed;
-    private readonly string licence;
+    private readonly string licenceLine;
     private readonly ReportBars chart = new() { Dock = DockStyle.Fill };
     private readonly ListBox segments = new()
     {
@@ -20,7 +20,8 @@ internal sealed class MainForm : Form
     internal MainForm(bool licensed, string licence)
     {
         this.licensed = licensed;
-        this.licence = licence;
+        string? activated = LicenseClient.RegisteredAt() is { } at ? "激活于 " + at.LocalDateTime.ToString("yyyy-MM-dd") : null;
+        licenceLine = string.Join(" · ", new[] { licensed ? licence : "演示模式", activated, TrustedTime.Status }.OfType<string>());
         Text = "tiktok 视频分析台" + (licensed ? "" : " · 演示模式"); Font = new Font("Microsoft YaHei UI", 10F);
         ForeColor = Ink; BackColor = Color.White; StartPosition = FormStartPosition.CenterScreen;
         ClientSize = new Size(960, 650); MinimumSize = new Size(720, 560);
@@ -44,8 +45,7 @@ internal sealed class MainForm : Form
 
     private void Report(string text, bool error = false)
     {
-        string? activated = LicenseClient.RegisteredAt() is { } at ? "激活于 " + at.LocalDateTime.ToString("yyyy-MM-dd") : null;
-        status.Text = string.Join(" · ", new[] { licensed ? licence : "演示模式", activated, TrustedTime.Status }.OfType<string>()) + "\n" + text;
+        status.Text = licenceLine + "\n" + text;
         status.ForeColor = error ? Color.FromArgb(166, 63, 54) : Color.FromArgb(86, 107, 109);
     }
 

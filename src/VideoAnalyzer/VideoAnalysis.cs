@@ -10,7 +10,6 @@ internal static class VideoAnalysis
     internal const int Width = 64, Height = 36, FrameUs = 500_000;
     internal const double Threshold = 40;
     internal static readonly string[] Signals = ["亮度", "对比度", "清晰度", "画面变化"];
-    private static readonly Color Teal = Color.FromArgb(21, 75, 72), Ink = Color.FromArgb(24, 49, 54);
 
     internal static QualityReport Analyze(string path, bool licensed)
     {
@@ -90,8 +89,8 @@ internal static class VideoAnalysis
 
     private static List<ReportBar> Bars(List<QualityPoint> points) =>
     [
-        .. Signals.Select((name, signal) => new ReportBar(name, Mean(points.Skip(signal == 3 ? 1 : 0).Select(point => point.Signals[signal])), Teal, "")),
-        new ReportBar("综合评分", Mean(points.Select(point => point.Score)), Ink, "")
+        .. Signals.Select((name, signal) => new ReportBar(name, Mean(points.Skip(signal == 3 ? 1 : 0).Select(point => point.Signals[signal])), MainForm.Teal, "")),
+        new ReportBar("综合评分", Mean(points.Select(point => point.Score)), MainForm.Ink, "")
     ];
 
     private static double? Mean(IEnumerable<double> values) => values.Any() ? values.Average() : null;
