@@ -1,8 +1,5 @@
 using System;
-using System.Drawing;
-using System.Drawing.Text;
 using System.IO;
-using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;

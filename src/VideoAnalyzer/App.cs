@@ -1,10 +1,7 @@
-using System.Collections.Concurrent;
 using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Encodings.Web;
-using System.Text.Json;
 using Microsoft.Win32;
 using TiktokLicensing;
 
